@@ -6,6 +6,8 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
 
 namespace BooksHost.Tests
 {
@@ -35,6 +37,39 @@ namespace BooksHost.Tests
             while ((line = proc.StandardOutput.ReadLine()) != null && line != Url) Output.Add(line);
         }
 
+        // Any status comes back as a reply; only a failed connection throws.
+        public Reply Call(string method, string path, string body = null)
+        {
+            var rq = (HttpWebRequest)WebRequest.Create(Url + path);
+            rq.Method = method;
+            if (body != null)
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                using (Stream s = rq.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
+            }
+            HttpWebResponse res;
+            try { res = (HttpWebResponse)rq.GetResponse(); }
+            catch (WebException e)
+            {
+                if (e.Response == null) throw;
+                res = (HttpWebResponse)e.Response;
+            }
+            using (res)
+            using (var ms = new MemoryStream())
+            {
+                res.GetResponseStream().CopyTo(ms);
+                return new Reply { Status = (int)res.StatusCode, Type = res.ContentType, Body = ms.ToArray() };
+            }
+        }
+
+        // Links a file over HTTP and returns its id.
+        public string Link(string file)
+        {
+            Reply r = Call("POST", "links", file);
+            Assert.Equal(200, r.Status);
+            return Regex.Match(r.Text, "\"id\":\"(\\w+)\"").Groups[1].Value;
+        }
+
         public void Dispose()
         {
             if (!proc.HasExited) proc.Kill();
@@ -54,9 +89,21 @@ namespace BooksHost.Tests
             // File.Create truncates an existing file, so a rewrite happens in place.
             using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
                 for (int i = 0; i < entries.Length; i += 2)
-                    using (var w = new StreamWriter(zip.CreateEntry(entries[i]).Open(), Encoding.UTF8))
+                    using (var w = new StreamWriter(zip.CreateEntry(entries[i]).Open()))
                         w.Write(entries[i + 1]);
             return path;
+        }
+    }
+
+    internal sealed class Reply
+    {
+        public int Status;
+        public string Type;
+        public byte[] Body;
+
+        public string Text
+        {
+            get { return Encoding.UTF8.GetString(Body); }
         }
     }
 }
