@@ -279,11 +279,17 @@ namespace BooksHost
                     CloseLocked(id);
                     var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
                                             FileShare.Read | FileShare.Write | FileShare.Delete);
-                    it = new Item { zip = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Read),
-                                    mtime = mtime,
-                                    ci = new Dictionary<string, System.IO.Compression.ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase) };
-                    foreach (var e in it.zip.Entries)
-                        if (!it.ci.ContainsKey(e.FullName)) it.ci[e.FullName] = e;
+                    // A file that is not a readable ZIP throws here; its handle is closed before the
+                    // error goes on, as nothing else holds it.
+                    try
+                    {
+                        it = new Item { zip = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Read),
+                                        mtime = mtime,
+                                        ci = new Dictionary<string, System.IO.Compression.ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase) };
+                        foreach (var e in it.zip.Entries)
+                            if (!it.ci.ContainsKey(e.FullName)) it.ci[e.FullName] = e;
+                    }
+                    catch { fs.Dispose(); throw; }
                     items[id] = it;
                 }
                 it.used = DateTime.UtcNow;
