@@ -28,7 +28,7 @@ namespace BooksHost
         private static Dictionary<string, LinkInfo> map = new Dictionary<string, LinkInfo>();
         private static readonly object gate = new object();
 
-        private static string File_
+        private static string LinksFile
         {
             get { return Path.Combine(Program.DataDir, "links.json"); }
         }
@@ -39,9 +39,9 @@ namespace BooksHost
             {
                 // A missing file keeps the current map. Any read or parse failure, or a file
                 // holding null, gives an empty map.
-                if (File.Exists(File_))
+                if (File.Exists(LinksFile))
                     map = new JavaScriptSerializer().Deserialize<Dictionary<string, LinkInfo>>(
-                              File.ReadAllText(File_, Encoding.UTF8)) ?? new Dictionary<string, LinkInfo>();
+                              File.ReadAllText(LinksFile, Encoding.UTF8)) ?? new Dictionary<string, LinkInfo>();
             }
             catch { map = new Dictionary<string, LinkInfo>(); }
         }
@@ -50,10 +50,10 @@ namespace BooksHost
         {
             // Write to a temp file, then swap it in, so an interrupted write leaves the previous
             // links.json whole. File.Replace needs an existing target, hence Move on first save.
-            string tmp = File_ + ".tmp";
+            string tmp = LinksFile + ".tmp";
             File.WriteAllText(tmp, new JavaScriptSerializer().Serialize(map), Encoding.UTF8);
-            if (File.Exists(File_)) File.Replace(tmp, File_, null);
-            else File.Move(tmp, File_);
+            if (File.Exists(LinksFile)) File.Replace(tmp, LinksFile, null);
+            else File.Move(tmp, LinksFile);
         }
 
         public static bool Has(string id) { lock (gate) return map.ContainsKey(id); }
