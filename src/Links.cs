@@ -251,7 +251,7 @@ namespace BooksHost
             public System.IO.Compression.ZipArchive zip;
             public DateTime mtime;
             public DateTime used;
-            public Dictionary<string, System.IO.Compression.ZipArchiveEntry> ci;
+            public Dictionary<string, System.IO.Compression.ZipArchiveEntry> entriesAnyCase;
         }
 
         private static readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
@@ -285,9 +285,9 @@ namespace BooksHost
                     {
                         it = new Item { zip = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Read),
                                         mtime = mtime,
-                                        ci = new Dictionary<string, System.IO.Compression.ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase) };
+                                        entriesAnyCase = new Dictionary<string, System.IO.Compression.ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase) };
                         foreach (var e in it.zip.Entries)
-                            if (!it.ci.ContainsKey(e.FullName)) it.ci[e.FullName] = e;
+                            if (!it.entriesAnyCase.ContainsKey(e.FullName)) it.entriesAnyCase[e.FullName] = e;
                     }
                     catch { fs.Dispose(); throw; }
                     items[id] = it;
@@ -296,7 +296,7 @@ namespace BooksHost
                 // An exact name match comes first; the case-insensitive map is only consulted when
                 // it fails.
                 System.IO.Compression.ZipArchiveEntry ent = it.zip.GetEntry(entryName);
-                if (ent == null) it.ci.TryGetValue(entryName, out ent); // weird-case tolerance
+                if (ent == null) it.entriesAnyCase.TryGetValue(entryName, out ent); // weird-case tolerance
                 if (ent == null) return null;
                 using (Stream st = ent.Open())
                 using (var ms = new MemoryStream((int)Math.Min(ent.Length, int.MaxValue)))
