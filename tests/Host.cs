@@ -78,7 +78,7 @@ namespace BooksHost.Tests
 
         public static string NewDir()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "readr-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "readr-" + Program.NewId());
             Directory.CreateDirectory(dir);
             return dir;
         }
